@@ -381,6 +381,12 @@ internal static class GuardPipeServer
 
     private static NamedPipeServerStream CreatePipe()
     {
+        // The ACL types exist only on Windows; elsewhere the same pipe is created without one.
+        if (!OperatingSystem.IsWindows())
+        {
+            return new NamedPipeServerStream(GuardProtocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+        }
+
         var security = new PipeSecurity();
         var authenticatedUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
         var localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
