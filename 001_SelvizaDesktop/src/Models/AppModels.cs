@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Serialization;
 
 namespace Selviza.Desktop.Models;
 
@@ -13,6 +14,7 @@ public class AppConfig
 
     // Eski alan adı. Bazı ekran/uygulama kodları hala BaseUrl kullanıyordu.
     // Compile hatası olmaması için uyumluluk alanı olarak BaseApiUrl'e bağlandı.
+    [JsonIgnore]
     public string BaseUrl
     {
         get => BaseApiUrl;
@@ -40,6 +42,11 @@ public class AppConfig
     public string ConsentAcceptedVersion { get; set; } = string.Empty;
     public bool ConsentAccepted { get; set; }
     public DateTime? ConsentAcceptedAt { get; set; }
+    /// <summary>
+    /// Set once the device is registered and cleared after consent, so an interrupted pairing can
+    /// finish without a new code.
+    /// </summary>
+    public bool PairingSetupPending { get; set; }
 
     /// <summary>
     /// Consent holds only when the accepted version matches the current ConsentVersion, ignoring
@@ -198,4 +205,68 @@ public class HeartbeatResult
     public string SleepModeStart { get; set; } = string.Empty;
     public string SleepModeEnd { get; set; } = string.Empty;
     public bool IsSleepModeActive { get; set; } = true;
+}
+
+public class QuestionItem
+{
+    public int Id { get; set; }
+    public string Subject { get; set; } = string.Empty;
+    public string Paragraph { get; set; } = string.Empty;
+    public string QuestionText { get; set; } = string.Empty;
+    public string CorrectAnswer { get; set; } = string.Empty;
+    public List<string> Options { get; set; } = new();
+    public List<string> OptionImages { get; set; } = new();
+    public string ImageUrl { get; set; } = string.Empty;
+    public string Explanation { get; set; } = string.Empty;
+    public int WeekNumber { get; set; }
+    public string Topic { get; set; } = string.Empty;
+}
+
+public class ChildNotification
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+    public string Priority { get; set; } = string.Empty;
+    public bool IsRead { get; set; }
+}
+
+public class UpdateInfo
+{
+    public bool Success { get; set; }
+    public bool UpdateAvailable { get; set; }
+    public bool ForceUpdate { get; set; }
+    public string LatestVersion { get; set; } = string.Empty;
+    public string MinRequiredVersion { get; set; } = string.Empty;
+    public string DownloadUrl { get; set; } = string.Empty;
+    public string Sha256 { get; set; } = string.Empty;
+    public long SizeBytes { get; set; }
+    public string Notes { get; set; } = string.Empty;
+    public string ErrorMessage { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// MatchMode is "phrase" (contained anywhere) or "word" (a whole word).
+/// </summary>
+public sealed record SafetyKeyword(string Category, string Keyword, int RiskScore, string MatchMode, int ContextWords, string DetectorVersion);
+
+public class DeviceCommand
+{
+    public int Id { get; set; }
+    public string CommandType { get; set; } = string.Empty;
+    public string PayloadJson { get; set; } = "{}";
+
+    /// <summary>
+    /// Runs the command once per id: an id already handled is not run again and reports
+    /// "already_handled_locally". A positive id is marked handled only after it ran without
+    /// throwing; an exception passes to the caller.
+    /// </summary>
+    public async Task<string?> ApplyOnceAsync(Func<DeviceCommand, Task> execute, Func<int, bool> wasHandled, Action<int> markHandled)
+    {
+        if (Id > 0 && wasHandled(Id)) return "already_handled_locally";
+        await execute(this);
+        if (Id > 0) markHandled(Id);
+        return null;
+    }
 }

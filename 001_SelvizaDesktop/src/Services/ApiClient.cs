@@ -1,7 +1,10 @@
+using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Selviza.Desktop.Models;
 
 namespace Selviza.Desktop.Services;
@@ -14,6 +17,8 @@ public class ApiClient
 {
     private readonly HttpClient _http;
     private readonly AppConfig _config;
+    private List<SafetyKeyword>? _safetyKeywords;
+    private readonly HashSet<string> _reportedSafetyMatches = new();
 
     public string LastRawResponse { get; private set; } = string.Empty;
 
@@ -73,7 +78,9 @@ public class ApiClient
             return deviceResult;
 
         // The config is saved after registration succeeds but before the children are loaded, so a
-        // failed child list still leaves the device paired and stored.
+        // failed child list still leaves the device paired and stored, with setup pending until
+        // consent.
+        config.PairingSetupPending = true;
         ConfigService.Save(config);
 
         var children = await GetChildrenAsync(config.ParentUserId);
@@ -401,6 +408,28 @@ public class ApiClient
             }
         }
         return results.Where(x => !string.IsNullOrWhiteSpace(x.QuestionText) && x.Options.Count >= 2).Take(desiredCount).ToList();
+    }
+
+    /// <summary>
+    /// Makes sure the child's question pools are on this PC. Unless forceGenerate, a child with
+    /// any pool is left as it is. Each subject's questions go into the offline cache with their
+    /// images and into the ledger's pool; a subject the server gives none for keeps what it had.
+    /// </summary>
+    public async Task<int> EnsureFamilyAsync(int childId, bool forceGenerate)
+    {
+        if (!forceGenerate && FamilyLedger.Shared.HasAnyPool(childId)) return 0;
+        var cache = new CacheService();
+        var saved = 0;
+        foreach (var subject in new[] { "Türkçe", "Matematik", "İngilizce" })
+        {
+            var questions = await GetQuestionsOnlineAsync(childId, subject, LocalStateService.GetRules(childId, subject).RequiredCount);
+            if (questions.Count == 0) continue;
+            await cache.CacheImagesAsync(questions);
+            cache.SaveQuestions(childId, subject, questions);
+            FamilyLedger.Shared.SavePool(childId, subject, questions);
+            saved += questions.Count;
+        }
+        return saved;
     }
 
     public async Task SubmitAnswerAsync(int childId, QuestionItem question, string answer, int secondsSpent)
@@ -975,6 +1004,33 @@ public class ApiClient
             // Sunucuda safety tablosu henüz yoksa cihaz varsayılan güvenlik sözlüğüyle çalışır.
         }
         return result;
+    }
+
+    /// <summary>
+    /// Matches the keyword list against the titles of the open windows, lower-cased with Turkish
+    /// rules, and reports each match once for the current child. The list is fetched once per
+    /// client; while it is empty the built-in baseline is used.
+    /// </summary>
+    public async Task FlushSafetyMatchesAsync()
+    {
+        var child = SessionState.Instance.CurrentChild;
+        if (child is null) return;
+        _safetyKeywords ??= await SyncSafetyKeywordsAsync();
+        var keywords = _safetyKeywords.Count > 0 ? _safetyKeywords : SafetyBaseline.Rules.ToList();
+        var turkish = CultureInfo.GetCultureInfo("tr-TR");
+        foreach (var process in Process.GetProcesses())
+        {
+            string title;
+            try { title = process.MainWindowTitle.ToLower(turkish); } catch { continue; }
+            if (string.IsNullOrWhiteSpace(title)) continue;
+            foreach (var keyword in keywords)
+            {
+                var phrase = keyword.Keyword.ToLower(turkish);
+                var match = keyword.MatchMode == "phrase" ? title.Contains(phrase) : Regex.IsMatch(title, $@"(?<!\w){Regex.Escape(phrase)}(?!\w)");
+                if (match && _reportedSafetyMatches.Add($"{child.Id}|{process.ProcessName}|{keyword.Category}|{phrase}"))
+                    await ReportSafetyEventAsync(child.Id, keyword.Category, keyword.RiskScore, process.ProcessName, keyword.DetectorVersion);
+            }
+        }
     }
 
     public async Task ReportSafetyEventAsync(int childId, string category, int riskScore, string sourceApp, string detectorVersion = "windows-v2")

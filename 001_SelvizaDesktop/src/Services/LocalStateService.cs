@@ -4,7 +4,7 @@
  * data. All file access is serialized through a single static lock. Daily state is a loose
  * dictionary: each change loads it with LoadDaily, edits it in memory and writes it back with
  * SaveDaily. Outboxes are lists that grow at the end, are read in batches from the front, and
- * shrink by count or by event_uuid. Balance reads are delegated to FamilyLedger.Shared.
+ * shrink by count or by event_uuid. The balance is FamilyLedger.Shared's while it holds a permit.
  */
 using System.IO;
 using System.Text.Json;
@@ -40,7 +40,7 @@ public sealed class RecoveredLocalTimeSession
     public string Source { get; set; } = string.Empty;
 }
 
-public static class LocalStateService
+public static partial class LocalStateService
 {
     /// <summary>
     /// One lock guards every file in Root. Monitor locks are reentrant, so AddBalance and
@@ -125,10 +125,14 @@ public static class LocalStateService
     }
 
     /// <summary>
-    /// Mutabakat defteri artik tek bakiye sahibi. Burasi UI icin salt-okunur
-    /// gorunum saglar; hic bir uygulama katmaninda dogrudan bunu degistirmeyin.
+    /// The ledger owns the balance while it holds today's permit for the child; otherwise the
+    /// balance is balance_seconds in today's daily file.
     /// </summary>
-    public static int GetBalance(int childId) => FamilyLedger.Shared.Balance(childId);
+    public static int GetBalance(int childId)
+    {
+        if (FamilyLedger.Shared.Budget(childId) is not null) return FamilyLedger.Shared.Balance(childId);
+        lock (Gate) return Math.Max(0, GetInt(LoadDaily(childId), "balance_seconds"));
+    }
 
     /// <summary>
     /// Stores the value clamped at zero under balance_seconds in today's daily file and returns
@@ -145,8 +149,15 @@ public static class LocalStateService
         }
     }
 
+    /// <summary>
+    /// Without a ledger permit the server's balance is stored, except that pending local usage
+    /// keeps the larger of the two.
+    /// </summary>
     public static int MergeServerBalance(int childId, int serverBalance, bool hasPending)
-        => FamilyLedger.Shared.Balance(childId);
+    {
+        if (FamilyLedger.Shared.Budget(childId) is not null) return FamilyLedger.Shared.Balance(childId);
+        lock (Gate) return SetBalance(childId, hasPending ? Math.Max(GetBalance(childId), serverBalance) : Math.Max(0, serverBalance));
+    }
 
     /// <summary>
     /// Negative amounts count as zero, so this can only raise the stored value. The starting value

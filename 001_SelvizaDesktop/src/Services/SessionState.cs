@@ -1,11 +1,21 @@
 /*
- * Plain data holders for local session records: per-subject rule snapshots, the active local timer
- * session, a recovered session and daily answer counts.
+ * The session shared by every window: the saved config, the loaded children, the child playing now
+ * and the questions of the running quiz. Also plain data holders for per-subject rule snapshots
+ * and daily answer counts.
  */
-using System.Text.Json;
 using Selviza.Desktop.Models;
 
 namespace Selviza.Desktop.Services;
+
+public sealed class SessionState
+{
+    public static SessionState Instance { get; } = new();
+
+    public AppConfig Config { get; set; } = new();
+    public ChildProfile? CurrentChild { get; set; }
+    public List<ChildProfile> LoadedChildren { get; set; } = new();
+    public List<QuestionItem> CurrentQuestions { get; set; } = new();
+}
 
 public sealed class SubjectRuleSnapshot
 {
@@ -19,27 +29,6 @@ public sealed class SubjectRuleSnapshot
     public int MaxFailedAttempts { get; set; } = 3;
     public int PerfectBonusMinutes { get; set; }
     public DateTime SavedAt { get; set; } = DateTime.Now;
-}
-
-public sealed class LocalActiveTimeSession
-{
-    public int ChildId { get; set; }
-    public string SessionId { get; set; } = string.Empty;
-    public int StartedSeconds { get; set; }
-    public DateTime StartedAt { get; set; } = DateTime.Now;
-    /// <summary>
-    /// New active sessions default to the earned_time source, while recovered sessions start with
-    /// an empty source.
-    /// </summary>
-    public string Source { get; set; } = "earned_time";
-}
-
-public sealed class RecoveredLocalTimeSession
-{
-    public int ChildId { get; set; }
-    public int UsedSeconds { get; set; }
-    public int RemainingSeconds { get; set; }
-    public string Source { get; set; } = string.Empty;
 }
 
 public sealed class LocalDailyStats
