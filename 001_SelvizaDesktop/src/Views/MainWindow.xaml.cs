@@ -53,26 +53,27 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        var config = SessionState.Instance.Config;
-        Api = new ApiClient(config);
+        Api = new ApiClient(SessionState.Instance.Config);
         Questions = new QuestionService(Api);
         _heartbeat = new HeartbeatService(this);
         _countdown.Tick += async (_, _) => await CountdownTickAsync();
         // The pages follow the theme's text colour whatever their own XAML sets.
         MainFrame.Navigated += (_, e) => (e.Content as Page)?.SetResourceReference(Page.ForegroundProperty, "PrimaryTextBrush");
+        // A second copy calls Shutdown in App.OnStartup, yet WPF still builds this window from
+        // StartupUri; its shutdown runs before Loaded, so the start work waits for Loaded.
+        Loaded += (_, _) => StartChildMode();
+    }
 
+    private void StartChildMode()
+    {
+        var config = SessionState.Instance.Config;
         LocalStateService.RecoverInterruptedTimeSessions(config.DeviceId);
         SessionState.Instance.LoadedChildren = new CacheService().LoadChildren(config.ParentUserId);
         ThemePalette.Apply(Application.Current.Resources, config.DarkModeEnabled);
         LockdownService.EnableChildRestrictions();
         _ = GuardServiceClient.ResumeChildModeAsync();
         MainFrame.Navigate(new ChildSelectPage());
-        Loaded += (_, _) => StartWhenPaired();
-    }
 
-    private void StartWhenPaired()
-    {
-        var config = SessionState.Instance.Config;
         if (config.ParentUserId <= 0 || config.PairingSetupPending) return;
         if (config.SubscriptionActive)
             _heartbeat.Start();
