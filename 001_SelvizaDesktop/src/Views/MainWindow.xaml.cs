@@ -57,8 +57,13 @@ public partial class MainWindow : Window
         Questions = new QuestionService(Api);
         _heartbeat = new HeartbeatService(this);
         _countdown.Tick += async (_, _) => await CountdownTickAsync();
-        // The pages follow the theme's text colour whatever their own XAML sets.
-        MainFrame.Navigated += (_, e) => (e.Content as Page)?.SetResourceReference(Page.ForegroundProperty, "PrimaryTextBrush");
+        MainFrame.Navigated += (_, e) =>
+        {
+            // The pages follow the theme's text colour whatever their own XAML sets.
+            (e.Content as Page)?.SetResourceReference(Page.ForegroundProperty, "PrimaryTextBrush");
+            // Pages are always opened anew: no back entries to pile up or to go back to by key.
+            while (MainFrame.CanGoBack) MainFrame.RemoveBackEntry();
+        };
         // A second copy calls Shutdown in App.OnStartup, yet WPF still builds this window from
         // StartupUri; its shutdown runs before Loaded, so the start work waits for Loaded.
         Loaded += (_, _) => StartChildMode();
@@ -265,6 +270,7 @@ public partial class MainWindow : Window
         var child = SessionState.Instance.CurrentChild;
         if (child != null) await Api.StopTimerAsync(child.Id, CurrentRemainingSeconds);
         CurrentRemainingSeconds = 0;
+        _unlockedByParent = false;
     }
 
     private async Task LockAsync()
