@@ -50,7 +50,7 @@ public partial class SubjectsPage : Page
         SubjectsPanel.Children.Clear();
         foreach (var subject in Subjects)
             SubjectsPanel.Children.Add(CreateSubjectCard(subject, state, closed));
-        OpenPcButton.IsEnabled = !closed && state.BalanceSeconds > 0;
+        OpenPcButton.IsEnabled = !closed;
         EmergencyButton.IsEnabled = !closed;
     }
 

@@ -300,6 +300,8 @@ public partial class MainWindow : Window
     public async void BlockDueToLicense(string message)
     {
         await LockAsync();
+        // A subjects page drawn before the block is drawn again, with every subject closed.
+        if (MainFrame.Content is SubjectsPage) NavigateToSubjects();
         MessageBox.Show(this, message, "Selviza", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
