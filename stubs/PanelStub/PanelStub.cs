@@ -67,9 +67,17 @@ public sealed class PanelStub : IDisposable
         }
         Port = port;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        Start();
+    }
+
+    /// <summary>Start and Stop take the server on and off line on the same port; its state stays.</summary>
+    public void Start()
+    {
         _listener.Start();
         _ = Task.Run(ServeAsync);
     }
+
+    public void Stop() => _listener.Stop();
 
     public static async Task Main(string[] args)
     {
@@ -469,7 +477,7 @@ public sealed class PanelStub : IDisposable
 
     static string SubjectKey(string subject)
     {
-        var s = subject.Trim().ToLowerInvariant().Replace('ı', 'i').Replace('ö', 'o').Replace('ü', 'u').Replace('ş', 's').Replace('ğ', 'g').Replace('ç', 'c').Replace("i̇", "i");
+        var s = subject.Trim().ToLowerInvariant().Replace('İ', 'i').Replace('ı', 'i').Replace('ö', 'o').Replace('ü', 'u').Replace('ş', 's').Replace('ğ', 'g').Replace('ç', 'c');
         return s.Contains("mat") ? "matematik" : s.Contains("turk") ? "turkce" : s.Contains("ing") || s.Contains("eng") ? "ingilizce" : s;
     }
 }

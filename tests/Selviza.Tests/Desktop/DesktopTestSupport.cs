@@ -1,4 +1,7 @@
 using System.Runtime.CompilerServices;
+using Selviza.Desktop.Models;
+using Selviza.Desktop.Services;
+using Selviza.Stubs;
 
 namespace Selviza.Tests.Desktop;
 
@@ -23,4 +26,39 @@ public abstract class DesktopStateTest
     {
         if (Directory.Exists(DesktopTestFolder.Desktop)) Directory.Delete(DesktopTestFolder.Desktop, true);
     }
+}
+
+/// <summary>
+/// Runs the desktop's ApiClient, as the program builds it from the session's config, against a
+/// fresh in-process PanelStub. The seeded children have their sleep window switched off, so no
+/// test depends on the time of day.
+/// </summary>
+public abstract class PanelStubTest : DesktopStateTest, IDisposable
+{
+    protected const int Ada = 11;
+    protected const string PairingCode = "482913";
+    protected readonly PanelStub Stub = new();
+    protected readonly AppConfig Config;
+    protected readonly ApiClient Api;
+
+    protected PanelStubTest()
+    {
+        Config = SessionState.Instance.Config = new AppConfig { BaseApiUrl = Stub.BaseApiUrl };
+        SessionState.Instance.CurrentChild = null;
+        SessionState.Instance.LoadedChildren = new();
+        SessionState.Instance.CurrentQuestions = new();
+        Api = new ApiClient(Config);
+    }
+
+    /// <summary>Pairs with the seeded code and keeps the active children, as the login window does.</summary>
+    protected async Task<ParentLoginResult> PairAsync()
+    {
+        var result = await Api.RegisterOrPairDeviceAsync(Config, PairingCode);
+        SessionState.Instance.LoadedChildren = result.Children.Where(c => c.IsActive).ToList();
+        return result;
+    }
+
+    protected int Sent(string endpoint) => Stub.Requests.Count(r => r.Endpoint == endpoint);
+
+    public void Dispose() => Stub.Dispose();
 }
