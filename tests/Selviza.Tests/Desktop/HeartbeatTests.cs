@@ -1,0 +1,109 @@
+using Selviza.Desktop.Models;
+using Selviza.Desktop.Services;
+
+namespace Selviza.Tests.Desktop;
+
+public class HeartbeatTests : PanelStubTest
+{
+    [Fact]
+    public async Task Heartbeat_ReportsTheInactiveLicence_ThenCommandsTimerAndAcks()
+    {
+        Assert.False((await Api.DeviceHeartbeatAsync(Config, Ada, "child_select")).Success);
+        await PairAsync();
+
+        var blocked = await Api.DeviceHeartbeatAsync(Config, Ada, "child_select");
+        Assert.True(blocked.Success);
+        Assert.False(blocked.LicenseActive);
+        Assert.Contains("Paket", blocked.LicenseMessage);
+
+        Stub.SubscriptionActive = true;
+        var id = Stub.QueueCommand("add_time", "{\"minutes\":15}");
+        await Api.StartTimerStatusAsync(Ada, 10);
+        var beat = await Api.DeviceHeartbeatAsync(Config, Ada, "child_mode");
+        Assert.True(beat.LicenseActive);
+        Assert.False(beat.SyncDue);
+        Assert.True(beat.TimerStatePresent && beat.TimerUnlocked);
+        var command = beat.Commands.Single();
+        Assert.Equal((id, "add_time", "{\"minutes\":15}"), (command.Id, command.CommandType, command.PayloadJson));
+
+        // As HeartbeatService runs and acknowledges each command.
+        var error = await command.ApplyOnceAsync(_ => Task.CompletedTask, LocalStateService.WasCommandHandled, LocalStateService.MarkCommandHandled);
+        await Api.AckCommandAsync(Config, command.Id, true, error);
+        Assert.True(LocalStateService.WasCommandHandled(id));
+        Assert.Empty((await Api.DeviceHeartbeatAsync(Config, Ada, "child_mode")).Commands);
+    }
+
+    [Fact]
+    public async Task ApplyOnce_RunsAnIdOnce_AndAFailureStaysUnhandled()
+    {
+        var runs = 0;
+        var command = new DeviceCommand { Id = 41 };
+        Task Run(DeviceCommand _) { runs++; return Task.CompletedTask; }
+
+        Assert.Null(await command.ApplyOnceAsync(Run, LocalStateService.WasCommandHandled, LocalStateService.MarkCommandHandled));
+        Assert.Equal("already_handled_locally", await command.ApplyOnceAsync(Run, LocalStateService.WasCommandHandled, LocalStateService.MarkCommandHandled));
+        Assert.Equal(1, runs);
+
+        var failing = new DeviceCommand { Id = 42 };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => failing.ApplyOnceAsync(_ => throw new InvalidOperationException(), LocalStateService.WasCommandHandled, LocalStateService.MarkCommandHandled));
+        Assert.False(LocalStateService.WasCommandHandled(42));
+    }
+
+    [Fact]
+    public async Task Notifications_NewestFirst_MarkReadSticks()
+    {
+        await PairAsync();
+
+        var list = await Api.GetChildNotificationsAsync(Ada, 30);
+        Assert.Equal(["Yeni ders", "Aferin!"], list.Select(n => n.Title));
+        Assert.All(list, n => Assert.False(n.IsRead));
+
+        await Api.MarkChildNotificationReadAsync(Ada, list[1].Id);
+        await Api.MarkChildNotificationReadAsync(Ada, 0);
+        Assert.Equal([false, true], (await Api.GetChildNotificationsAsync(Ada, 30)).Select(n => n.IsRead));
+        Assert.Single(await Api.GetChildNotificationsAsync(Ada, 1));
+        Assert.Equal(4, Sent("child_notifications.php"));
+    }
+
+    [Fact]
+    public async Task AppRules_ForTheChild()
+    {
+        await PairAsync();
+
+        var rules = await Api.GetAppRulesAsync(Ada);
+
+        var game = rules.Single(r => r.IsBlocked);
+        Assert.Equal(("Oyun Dünyası", "oyundunyasi"), (game.AppName, game.NormalizedProcessName));
+        Assert.True(rules.Single(r => !r.IsBlocked).IsAlwaysAllowed);
+        Assert.Empty(await Api.GetAppRulesAsync(0));
+        Assert.Equal(1, Sent("app_rules.php"));
+    }
+
+    [Fact]
+    public async Task UpdateCheck_AgainstTheLatestVersion()
+    {
+        await PairAsync();
+
+        var update = await Api.GetUpdateInfoAsync(Config.AppVersion);
+        Assert.True(update!.Success && update.UpdateAvailable);
+        Assert.Equal(("66.1.0", false), (update.LatestVersion, update.ForceUpdate));
+        Assert.False((await Api.GetUpdateInfoAsync("66.1.0"))!.UpdateAvailable);
+        Assert.True((await Api.GetUpdateInfoAsync("65.9.1"))!.ForceUpdate);
+    }
+
+    [Fact]
+    public async Task SafetyKeywords_AndBackgroundSync()
+    {
+        await PairAsync();
+        SessionState.Instance.CurrentChild = SessionState.Instance.LoadedChildren[0];
+
+        var keywords = await Api.SyncSafetyKeywordsAsync();
+        Assert.Equal([("kavga", "word", 5), ("free vpn", "phrase", 7)], keywords.Select(k => (k.Keyword, k.MatchMode, k.ContextWords)));
+
+        // The heartbeat's background sync: ping, safety flush (no window titles off Windows), offline flush.
+        await Api.DevicePingAsync(Config, Ada, "child_mode", 120);
+        await Api.FlushSafetyMatchesAsync();
+        await Api.FlushPendingOfflineEventsAsync(Ada);
+        Assert.Equal((1, 0), (Sent("device_ping.php"), Sent("safety_report_event.php")));
+    }
+}
