@@ -296,7 +296,9 @@ public sealed class PanelStub : IDisposable
                     ["commands"] = new JsonArray(_commands.Where(c => !_acked.Contains($"{device}|{c.Id}"))
                         .Select(c => (JsonNode?)new JsonObject { ["id"] = c.Id, ["command_type"] = c.Type, ["payload_json"] = c.Payload }).ToArray())
                 });
-                if (child > 0) reply["timer"] = TimerReply(child, Day(child));
+                if (child <= 0) return reply;
+                reply["timer"] = TimerReply(child, Day(child));
+                foreach (var (key, value) in SleepFields(child)) reply[key] = value!.DeepClone();
                 return reply;
             }
             case "device_ack_command.php":
