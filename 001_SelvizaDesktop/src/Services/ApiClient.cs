@@ -325,6 +325,8 @@ public class ApiClient
         try
         {
             var timerStatus = await GetTimerStatusAsync(childId);
+            // A timer status that could not be read keeps the local values, as the heartbeat does.
+            if (!timerStatus.Success) return state;
             state.Unlocked = timerStatus.Unlocked;
             state.Emergency = timerStatus.Emergency;
             state.RemainingSeconds = timerStatus.RemainingSeconds;

@@ -45,6 +45,8 @@ public class TimerTests : PanelStubTest
     {
         await EarnOnlineAsync();
         Stub.Stop();
+        // The subjects page reads the day's state first; offline it is the device's own.
+        Assert.Equal(1500, (await Api.GetChildDailyStateAsync(Ada)).BalanceSeconds);
 
         var started = await Api.StartTimerStatusAsync(Ada);
         Assert.Equal((true, 1500, 0), (started.Unlocked, started.RemainingSeconds, LocalStateService.GetBalance(Ada)));
@@ -72,8 +74,9 @@ public class TimerTests : PanelStubTest
         Assert.Equal("parent_bonus_or_command", LocalStateService.GetActiveTimeSession(Ada)!.Source);
         await Api.StopTimerAsync(Ada, 300);
 
+        // Without a current child the batch goes under the first event's child.
         Stub.Start();
-        await Api.FlushPendingOfflineEventsAsync(Ada);
+        await Api.FlushPendingOfflineEventsAsync(0);
         Assert.Equal((300, 300), (LocalStateService.GetBalance(Ada), Stub.Balance(Ada)));
     }
 
