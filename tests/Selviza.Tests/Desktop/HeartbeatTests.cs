@@ -50,19 +50,24 @@ public class HeartbeatTests : PanelStubTest
     }
 
     [Fact]
-    public async Task Notifications_NewestFirst_MarkReadSticks()
+    public async Task Notifications_AsTheCentreShowsThem_ReadOnce_DeletedStayHidden()
     {
         await PairAsync();
+        async Task<List<ChildNotification>> LoadAsync() => (await Api.GetChildNotificationsAsync(Ada, 30))
+            .Where(x => x.Id > 0 && !LocalStateService.WasNotificationDismissed(Ada, x.Id)).ToList();
 
-        var list = await Api.GetChildNotificationsAsync(Ada, 30);
-        Assert.Equal(["Yeni ders", "Aferin!"], list.Select(n => n.Title));
-        Assert.All(list, n => Assert.False(n.IsRead));
+        var first = await LoadAsync();
+        Assert.Equal([("Yeni ders", false), ("Aferin!", false)], first.Select(n => (n.Title, n.IsRead)));
+        foreach (var notification in first)
+        {
+            Assert.True(LocalStateService.TryMarkNotificationShown(Ada, notification.Id));
+            await Api.MarkChildNotificationReadAsync(Ada, notification.Id);
+        }
+        LocalStateService.DismissNotification(Ada, first[0].Id);
 
-        await Api.MarkChildNotificationReadAsync(Ada, list[1].Id);
-        await Api.MarkChildNotificationReadAsync(Ada, 0);
-        Assert.Equal([false, true], (await Api.GetChildNotificationsAsync(Ada, 30)).Select(n => n.IsRead));
-        Assert.Single(await Api.GetChildNotificationsAsync(Ada, 1));
-        Assert.Equal(4, Sent("child_notifications.php"));
+        var second = await LoadAsync();
+        Assert.Equal([("Aferin!", true)], second.Select(n => (n.Title, n.IsRead)));
+        Assert.False(LocalStateService.TryMarkNotificationShown(Ada, second[0].Id));
     }
 
     [Fact]

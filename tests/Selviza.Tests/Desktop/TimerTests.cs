@@ -64,6 +64,21 @@ public class TimerTests : PanelStubTest
     }
 
     [Fact]
+    public async Task Offline_CountdownEnd_QueuesTheUsageUpToTheSessionLength()
+    {
+        await EarnOnlineAsync();
+        Stub.Stop();
+        await Api.StartTimerStatusAsync(Ada);
+
+        Api.CompleteLocalTimeSession(Ada, 1600, "offline_time_end");
+
+        Assert.Null(LocalStateService.GetActiveTimeSession(Ada));
+        Stub.Start();
+        await Api.FlushPendingOfflineEventsAsync(Ada);
+        Assert.Equal((0, 0), (LocalStateService.GetBalance(Ada), Stub.Balance(Ada)));
+    }
+
+    [Fact]
     public async Task Offline_ParentGrant_IsQueuedAndItsRestGoesToTheBalance()
     {
         await PairAsync();
