@@ -8,7 +8,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Selviza.Stubs;
@@ -36,8 +35,7 @@ public sealed class PanelStub : IDisposable
     readonly List<(int Id, string Type, string Payload)> _commands = new();
     readonly HashSet<string> _acked = new();
     readonly Dictionary<string, int> _questionTurns = new();
-    readonly Dictionary<string, int> _childrenSeen = new();
-    int _childrenRevision = 1;
+    readonly HashSet<string> _childrenSeen = new();
 
     /// <summary>Subscription and licence answer inactive unless test code sets this.</summary>
     public bool SubscriptionActive { get; set; }
@@ -117,7 +115,7 @@ public sealed class PanelStub : IDisposable
         var path = request.Url!.AbsolutePath;
         if (path.StartsWith("/media/"))
         {
-            using var image = typeof(PanelStub).Assembly.GetManifestResourceStream(Path.GetFileName(path));
+            using var image = path.EndsWith(".png") ? typeof(PanelStub).Assembly.GetManifestResourceStream(Path.GetFileName(path)) : null;
             if (image is null) { context.Response.StatusCode = 404; return; }
             context.Response.ContentType = "image/png";
             image.CopyTo(context.Response.OutputStream);
@@ -152,6 +150,7 @@ public sealed class PanelStub : IDisposable
     JsonObject Handle(string endpoint, JsonObject a, string token, bool post)
     {
         var child = Int(a, "child_id");
+        if (child > 0 && Child(child) is null) return Error("Çocuk profili bulunamadı.");
         switch (endpoint)
         {
             case "pair.php":
@@ -175,7 +174,7 @@ public sealed class PanelStub : IDisposable
             }
             case "get_children_api.php":
             {
-                _childrenSeen[token] = _childrenRevision;
+                _childrenSeen.Add(token);
                 var list = Int(a, "user_id") == UserId ? _seed["children"]!.AsArray().Select(c => c!.DeepClone()).ToArray() : [];
                 return Ok(new() { ["children"] = new JsonArray(list) });
             }
@@ -290,7 +289,7 @@ public sealed class PanelStub : IDisposable
                 var device = Str(a, "device_id");
                 var reply = Ok(new()
                 {
-                    ["sync_due"] = _childrenSeen.GetValueOrDefault(token) != _childrenRevision,
+                    ["sync_due"] = !_childrenSeen.Contains(token),
                     ["license_active"] = SubscriptionActive, ["subscription_active"] = SubscriptionActive,
                     ["license_message"] = LicenseMessage(), ["package_end"] = Str(_seed["user"]!.AsObject(), "package_end"),
                     ["commands"] = new JsonArray(_commands.Where(c => !_acked.Contains($"{device}|{c.Id}"))
