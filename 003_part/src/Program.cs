@@ -33,7 +33,7 @@ internal static class Program
                     // Skips the current process id so a guard launched under one of these names
                     // never kills itself; kill or wait failures are ignored so one stubborn
                     // process does not stop the uninstall.
-                    try { if (p.Id != Environment.ProcessId) { p.Kill(entireProcessTree: true); p.WaitForExit(2500); } }
+                    try { if (p.Id != Process.GetCurrentProcess().Id) { p.Kill(); p.WaitForExit(2500); } }
                     catch { }
                 }
             }
@@ -85,7 +85,7 @@ internal static class Program
         const string productUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{B4B2DBA0-8CC5-4F7B-98AE-8B4D9C202631}_is1";
         try
         {
-            var guard = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Selviza.UninstallGuard.exe");
+            var guard = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, "Selviza.UninstallGuard.exe");
             // Writing under HKLM needs administrator rights; any failure is swallowed so
             // registration never throws.
             using var key = Registry.LocalMachine.CreateSubKey(productUninstallKey);
@@ -175,14 +175,15 @@ internal sealed class PinForm : Form
     {
         try
         {
-            await using var pipe = new NamedPipeClientStream(".", "Selviza.LearningGuard.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
+            using var pipe = new NamedPipeClientStream(".", "Selviza.LearningGuard.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(3000);
             using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
-            await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
-            await writer.WriteLineAsync(JsonSerializer.Serialize(new { command = "uninstall", secret = pin }));
+            using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
+            await writer.WriteLineAsync(JsonSerializer.Serialize(new { Action = "uninstall", Pin = pin }));
             // The read is capped at five seconds so a silent service cannot hang the dialog; a
             // timeout throws and falls into the catch below.
-            var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            var read = reader.ReadLineAsync();
+            var line = await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(5))) == read ? await read : throw new TimeoutException();
             // An empty reply or JSON that deserializes to null both become a failed response, so
             // the caller always gets a non-null result.
             return string.IsNullOrWhiteSpace(line)
