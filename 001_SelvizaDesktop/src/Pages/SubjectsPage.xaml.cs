@@ -15,11 +15,6 @@ namespace Selviza.Desktop.Pages;
 
 public partial class SubjectsPage : Page
 {
-    /// <summary>
-    /// The subjects whose question packs the device downloads (ApiClient.EnsureFamilyAsync).
-    /// </summary>
-    private static readonly string[] Subjects = ["Türkçe", "Matematik", "İngilizce"];
-
     public SubjectsPage()
     {
         InitializeComponent();
@@ -48,7 +43,7 @@ public partial class SubjectsPage : Page
 
         var closed = !licensed || state.SleepLock || state.PenaltyActive;
         SubjectsPanel.Children.Clear();
-        foreach (var subject in Subjects)
+        foreach (var subject in ApiClient.Subjects)
             SubjectsPanel.Children.Add(CreateSubjectCard(subject, state, closed));
         OpenPcButton.IsEnabled = !closed;
         EmergencyButton.IsEnabled = !closed;

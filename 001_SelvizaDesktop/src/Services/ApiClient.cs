@@ -413,6 +413,11 @@ public class ApiClient
     }
 
     /// <summary>
+    /// The subjects whose question packs the device downloads and the subjects page shows.
+    /// </summary>
+    public static readonly string[] Subjects = ["Türkçe", "Matematik", "İngilizce"];
+
+    /// <summary>
     /// Makes sure the child's question pools are on this PC. Unless forceGenerate, a child with
     /// any pool is left as it is. Each subject's questions go into the offline cache with their
     /// images and into the ledger's pool; a subject the server gives none for keeps what it had.
@@ -422,7 +427,7 @@ public class ApiClient
         if (!forceGenerate && FamilyLedger.Shared.HasAnyPool(childId)) return 0;
         var cache = new CacheService();
         var saved = 0;
-        foreach (var subject in new[] { "Türkçe", "Matematik", "İngilizce" })
+        foreach (var subject in Subjects)
         {
             var questions = await GetQuestionsOnlineAsync(childId, subject, LocalStateService.GetRules(childId, subject).RequiredCount);
             if (questions.Count == 0) continue;
