@@ -83,6 +83,8 @@ public partial class ChildSelectPage : Page
         var result = await host.Api.GetChildrenAsync(SessionState.Instance.Config.ParentUserId);
         // Only active children are cached, and other code in this file reads that cached list.
         SessionState.Instance.LoadedChildren = result.Where(c => c.IsActive).ToList();
+        // Saved for a later start while the panel is down; an empty answer keeps the saved list.
+        new CacheService().SaveChildren(SessionState.Instance.Config.ParentUserId, SessionState.Instance.LoadedChildren);
         RenderChildren(SessionState.Instance.LoadedChildren);
     }
 

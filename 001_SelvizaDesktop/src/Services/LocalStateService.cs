@@ -619,7 +619,7 @@ public static partial class LocalStateService
     /// Returns false only when the trimmed, lowercased source contains "emergency"; null or empty
     /// sources return true.
     /// </summary>
-    private static bool ShouldReturnRemainingToBalance(string source)
+    public static bool ShouldReturnRemainingToBalance(string source)
     {
         var s=(source??"").Trim().ToLowerInvariant();
         if(s.Contains("emergency"))return false;

@@ -72,7 +72,11 @@ public partial class MainWindow : Window
     private void StartChildMode()
     {
         var config = SessionState.Instance.Config;
-        LocalStateService.RecoverInterruptedTimeSessions(config.DeviceId);
+        // The device took a session's whole length at its start, so the part a restart cut off
+        // goes back to the balance.
+        foreach (var session in LocalStateService.RecoverInterruptedTimeSessions(config.DeviceId))
+            if (LocalStateService.ShouldReturnRemainingToBalance(session.Source))
+                LocalStateService.AddBalance(session.ChildId, session.RemainingSeconds);
         SessionState.Instance.LoadedChildren = new CacheService().LoadChildren(config.ParentUserId);
         ThemePalette.Apply(Application.Current.Resources, config.DarkModeEnabled);
         LockdownService.EnableChildRestrictions();
@@ -80,12 +84,13 @@ public partial class MainWindow : Window
         MainFrame.Navigate(new ChildSelectPage());
 
         if (config.ParentUserId <= 0 || config.PairingSetupPending) return;
-        if (config.SubscriptionActive)
-            _heartbeat.Start();
-        else
+        // A saved inactive licence blocks at once; the heartbeat still asks the panel, whose answer
+        // is saved, so a renewed licence is seen.
+        if (!config.SubscriptionActive)
             BlockDueToLicense(string.IsNullOrWhiteSpace(config.LicenseMessage)
                 ? "Paket süreniz dolmuş. Lütfen yenileme yapın."
                 : config.LicenseMessage);
+        _heartbeat.Start();
     }
 
     public void ToggleDarkMode()
@@ -178,32 +183,40 @@ public partial class MainWindow : Window
         ApplyStartedTimer(await Api.StartTimerStatusAsync(child.Id));
     }
 
-    public async Task UnlockForMinutesAsync(int minutes, bool byParent)
+    /// <summary>
+    /// Returns the refusal, or null when the time started.
+    /// </summary>
+    public async Task<string?> UnlockForMinutesAsync(int minutes, bool byParent)
     {
         var child = SessionState.Instance.CurrentChild;
-        if (child == null || !TimeAllowed()) return;
+        if (child == null) return "Seçili çocuk yok.";
+        if (!TimeAllowed()) return InactiveLicenceMessage;
         _unlockedByParent = byParent;
-        ApplyStartedTimer(await Api.StartTimerStatusAsync(child.Id, minutes));
+        return ApplyStartedTimer(await Api.StartTimerStatusAsync(child.Id, minutes));
     }
 
     /// <summary>
-    /// A started timer hides the kiosk for its seconds; a refusal shows its message.
+    /// A started timer hides the kiosk for its seconds and gives null; a refusal shows its message
+    /// and gives it back.
     /// </summary>
-    public void ApplyStartedTimer(TimerStatus status)
+    public string? ApplyStartedTimer(TimerStatus status)
     {
         if (status.Success && status.Unlocked && status.RemainingSeconds > 0)
         {
             StartCountdown(status.RemainingSeconds);
-            return;
+            return null;
         }
-        MessageBox.Show(this, string.IsNullOrWhiteSpace(status.Message) ? "Süre başlatılamadı." : status.Message,
-            "Selviza", MessageBoxButton.OK, MessageBoxImage.Information);
+        var message = string.IsNullOrWhiteSpace(status.Message) ? "Süre başlatılamadı." : status.Message;
+        MessageBox.Show(this, message, "Selviza", MessageBoxButton.OK, MessageBoxImage.Information);
+        return message;
     }
+
+    private const string InactiveLicenceMessage = "Paket aktif değil; süre başlatılamaz.";
 
     private bool TimeAllowed()
     {
         if (SessionState.Instance.Config.SubscriptionActive) return true;
-        MessageBox.Show(this, "Paket aktif değil; süre başlatılamaz.", "Selviza", MessageBoxButton.OK, MessageBoxImage.Warning);
+        MessageBox.Show(this, InactiveLicenceMessage, "Selviza", MessageBoxButton.OK, MessageBoxImage.Warning);
         return false;
     }
 
@@ -261,14 +274,24 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Ends the running time with the server (or the local session) and keeps what is left.
+    /// Ends the running time and keeps what is left. Time the device started is closed on the
+    /// device, its use queued for the offline flush and a non-emergency rest put back in the
+    /// balance; time the panel started stops with the panel.
     /// </summary>
     private async Task StopTimeAsync()
     {
         if (!_countdown.IsEnabled) return;
         _countdown.Stop();
         var child = SessionState.Instance.CurrentChild;
-        if (child != null) await Api.StopTimerAsync(child.Id, CurrentRemainingSeconds);
+        var session = child == null ? null : LocalStateService.GetActiveTimeSession(child.Id);
+        if (session != null)
+        {
+            var remaining = Math.Clamp(CurrentRemainingSeconds, 0, session.StartedSeconds);
+            Api.CompleteLocalTimeSession(session.ChildId, session.StartedSeconds - remaining, "offline_time_stop");
+            if (LocalStateService.ShouldReturnRemainingToBalance(session.Source))
+                LocalStateService.AddBalance(session.ChildId, remaining);
+        }
+        else if (child != null) await Api.StopTimerAsync(child.Id, CurrentRemainingSeconds);
         CurrentRemainingSeconds = 0;
         _unlockedByParent = false;
     }
@@ -285,7 +308,10 @@ public partial class MainWindow : Window
 
     public async Task ApplyServerRuntimeStateAsync(HeartbeatResult result)
     {
-        if (result.SleepLock || result.PenaltyActive || (result.TimerStatePresent && !result.TimerUnlocked))
+        // The panel never saw time that the device started, so its "not unlocked" leaves that running.
+        var child = SessionState.Instance.CurrentChild;
+        var deviceTime = child != null && LocalStateService.GetActiveTimeSession(child.Id) != null;
+        if (result.SleepLock || result.PenaltyActive || (result.TimerStatePresent && !result.TimerUnlocked && !deviceTime))
         {
             await LockAsync();
             return;
@@ -306,17 +332,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// "add_time" opens the payload's minutes (30 without one), "lock" ends the time; any other
-    /// type throws, so its ack reports the failure.
+    /// "add_time" opens the payload's minutes (30 without one), "lock" ends the time; a refused
+    /// "add_time" or any other type throws, so its ack reports the failure.
     /// </summary>
     public async Task ExecuteCommandAsync(DeviceCommand command)
     {
         switch (command.CommandType)
         {
             case "add_time":
-                if (SessionState.Instance.CurrentChild == null)
-                    throw new InvalidOperationException("Seçili çocuk yok.");
-                await UnlockForMinutesAsync(HeartbeatService.ReadMinutesFromPayload(command.PayloadJson, 30), true);
+                var refusal = await UnlockForMinutesAsync(HeartbeatService.ReadMinutesFromPayload(command.PayloadJson, 30), true);
+                if (refusal != null) throw new InvalidOperationException(refusal);
                 break;
             case "lock":
                 await LockAsync();

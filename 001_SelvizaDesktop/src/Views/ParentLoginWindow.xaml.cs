@@ -138,6 +138,7 @@ public partial class ParentLoginWindow : Window
             SessionState.Instance.Config.PairingSetupPending = false;
             ConfigService.Save(SessionState.Instance.Config);
             SessionState.Instance.LoadedChildren = result.Children;
+            new CacheService().SaveChildren(SessionState.Instance.Config.ParentUserId, result.Children);
             host.RefreshServices();
             if (!firstSyncAttempted)
             {
