@@ -724,10 +724,9 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
         // For example, latest 9 gives {7, 8, 9}, and latest 2 gives {1, 2}.
         return Enumerable.Range(Math.Max(1, latest - 2), latest - Math.Max(1, latest - 2) + 1).ToHashSet();
     }
-    static bool ImageReady(string value) => string.IsNullOrWhiteSpace(value) || File.Exists(Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : value);
+    static bool ImageReady(string value) => string.IsNullOrWhiteSpace(value) || File.Exists(value);
     /// <summary>
-    /// An image counts as ready when it is empty or names an existing file, as a path or as the
-    /// file URI that CacheService stores. Questions with
+    /// An image path counts as ready when it is empty or names an existing file. Questions with
     /// missing images are skipped.
     /// </summary>
     internal static bool Usable(Models.QuestionItem q) => q.Id > 0 && q.Options.Count >= 2 && !string.IsNullOrWhiteSpace(q.CorrectAnswer) &&

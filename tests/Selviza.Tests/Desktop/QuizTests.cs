@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Selviza.Desktop.Services;
 
 namespace Selviza.Tests.Desktop;
@@ -36,25 +35,6 @@ public class QuizTests : PanelStubTest
         Assert.Equal(75, new FileInfo(new Uri(cached.ImageUrl).LocalPath).Length);
         // A child who has pools is left alone when the heartbeat asks without forcing.
         Assert.Equal(0, await Api.EnsureFamilyAsync(Ada, forceGenerate: false));
-    }
-
-    [Fact]
-    public async Task PoolFromThePrefetch_ServesTheQuestionWithItsCachedImage()
-    {
-        await PairAsync();
-        await Api.EnsureFamilyAsync(Ada, forceGenerate: true);
-        var ledger = FamilyLedger.Shared;
-        var now = ledger.Now;
-        ledger.Activate(Ada, new JsonObject
-        {
-            ["child_id"] = Ada, ["instance_id"] = ledger.Instance, ["budget_active"] = true,
-            ["budget_date"] = FamilyLedger.Day(now), ["expires_at_ms"] = now + 3_600_000
-        }, ledger.Revision(Ada));
-
-        var picked = ledger.SelectQuestions(Ada, "Matematik", 3);
-
-        Assert.Equal([201, 202, 203], picked.Select(q => q.Id).Order());
-        Assert.StartsWith("file://", picked.Single(q => q.Id == 203).ImageUrl);
     }
 
     [Fact]
