@@ -357,13 +357,18 @@ internal static class GuardPipeServer
 {
     public static async Task RunAsync(CancellationToken token)
     {
-        // Serves one connection at a time and builds a fresh pipe instance for each.
+        // Serves one connection at a time and builds a fresh pipe instance for each. The next
+        // instance is made before the served one closes: on Unix the pipe is one socket, which
+        // would otherwise close under a client that connects in between.
+        NamedPipeServerStream? next = null;
         while (!token.IsCancellationRequested)
         {
             try
             {
-                await using var pipe = CreatePipe();
+                await using var pipe = next ?? CreatePipe();
+                next = null;
                 await pipe.WaitForConnectionAsync(token);
+                next = CreatePipe();
                 await HandleConnectionAsync(pipe, token);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -377,6 +382,7 @@ internal static class GuardPipeServer
                 try { await Task.Delay(500, token); } catch { break; }
             }
         }
+        next?.Dispose();
     }
 
     private static NamedPipeServerStream CreatePipe()

@@ -34,24 +34,13 @@ public class GuardStateScope : IDisposable
     /// <summary>Sends one JSON line on the guard pipe and reads the one-line reply.</summary>
     public static async Task<JsonElement> AskAsync(object request)
     {
-        // A connection made while the server swaps its pipe instance can be reset; try again.
-        for (var attempt = 1; ; attempt++)
-        {
-            try
-            {
-                await using var pipe = new NamedPipeClientStream(".", GuardProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-                await pipe.ConnectAsync(5000);
-                using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
-                await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
-                await writer.WriteLineAsync(request as string ?? JsonSerializer.Serialize(request));
-                var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
-                return JsonDocument.Parse(line!).RootElement.Clone();
-            }
-            catch (IOException) when (attempt < 5)
-            {
-                await Task.Delay(200);
-            }
-        }
+        await using var pipe = new NamedPipeClientStream(".", GuardProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
+        await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
+        await writer.WriteLineAsync(request as string ?? JsonSerializer.Serialize(request));
+        var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        return JsonDocument.Parse(line!).RootElement.Clone();
     }
 
     public static (int ExitCode, string StandardError) RunGuard(params string[] args)

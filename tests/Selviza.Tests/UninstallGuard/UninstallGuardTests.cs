@@ -24,7 +24,9 @@ public class UninstallGuardTests : GuardStateScope, IAsyncLifetime
     {
         var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock"));
         _display = $":{number}";
-        _xvfb = Process.Start("Xvfb", [_display, "-nolisten", "tcp"])!;
+        // No reset when the last client leaves: between two forms Xvfb would otherwise regenerate,
+        // and a form that starts then may find no display.
+        _xvfb = Process.Start("Xvfb", [_display, "-nolisten", "tcp", "-noreset"])!;
         for (var i = 0; i < 50 && !File.Exists($"/tmp/.X11-unix/X{number}"); i++) await Task.Delay(100);
     }
 
