@@ -184,6 +184,8 @@ internal static class GuardLoop
     static readonly string DesktopExe = Path.Combine(AppDir, "Selviza.Desktop.exe");
     static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Selviza");
     static readonly string LogPath = Path.Combine(DataDir, "learning_guard.log");
+    /// <summary>The copy started by the fallback, outside the console session.</summary>
+    static Process? FallbackProcess;
 
     public static async Task RunAsync(CancellationToken token)
     {
@@ -234,20 +236,22 @@ internal static class GuardLoop
         // Only the physical console session is watched; a desktop app running in another session
         // does not count.
         var sessionId = WTSGetActiveConsoleSessionId();
-        var alreadyRunning = Process
-            .GetProcessesByName("Selviza.Desktop")
-            .Any(p => ProcessMatches(p, sessionId));
+        var processes = Process.GetProcessesByName("Selviza.Desktop");
+        var alreadyRunning = processes.Any(p => ProcessMatches(p, sessionId));
+        foreach (var process in processes) process.Dispose();
 
         if (alreadyRunning) return;
 
         Log("Selviza.Desktop is not running. Starting in session " + sessionId + ".");
         // If launching into the user session fails, fall back to a normal start, which runs under
-        // the service's own account and session.
+        // the service's own account and session. That copy never matches the check above, so no
+        // second one starts while it runs.
         if (!StartProcessInActiveSession(DesktopExe, AppDir))
         {
+            if (FallbackProcess is { HasExited: false }) return;
             try
             {
-                Process.Start(new ProcessStartInfo
+                FallbackProcess = Process.Start(new ProcessStartInfo
                 {
                     FileName = DesktopExe,
                     WorkingDirectory = AppDir,
