@@ -399,6 +399,7 @@ public sealed class PanelStub : IDisposable
         var q = seeded.DeepClone().AsObject();
         q["subject"] = subject;
         if (q.Remove("image", out var image)) q["image_url"] = $"http://127.0.0.1:{Port}/media/{image}";
+        foreach (var key in q.Select(x => x.Key).Where(k => k.EndsWith("_image")).ToList()) q[key] = $"http://127.0.0.1:{Port}/media/{q[key]}";
         return q;
     }
 
@@ -447,7 +448,10 @@ public sealed class PanelStub : IDisposable
     {
         var c = Child(child) ?? new JsonObject();
         var active = c["is_sleep_mode_active"]?.GetValue<bool>() ?? true;
-        return new() { ["sleep_mode_start"] = Str(c, "sleep_mode_start", "22:00"), ["sleep_mode_end"] = Str(c, "sleep_mode_end", "08:00"), ["is_sleep_mode_active"] = active, ["sleep_lock"] = IsSleep(child) };
+        var fields = new JsonObject { ["is_sleep_mode_active"] = active, ["sleep_lock"] = IsSleep(child) };
+        // A window the panel has not set is left out of the replies.
+        foreach (var key in new[] { "sleep_mode_start", "sleep_mode_end" }) if (c[key] is not null) fields[key] = Str(c, key);
+        return fields;
     }
 
     /// <summary>The child's sleep window, in Turkey's time (UTC+3), when it is switched on.</summary>

@@ -71,7 +71,8 @@ public class ApiClient
         config.LicenseMessage = pairResult.LicenseMessage;
         config.LicenseCheckedAt = DateTime.Now;
 
-        config.AuthToken = pairResult.AuthToken;
+        // A reply without a token keeps the earlier one, as PairDeviceAsync does.
+        if (!string.IsNullOrWhiteSpace(pairResult.AuthToken)) config.AuthToken = pairResult.AuthToken;
 
         var deviceResult = await RegisterDeviceAsync(config);
         if (!deviceResult.Success)
@@ -219,8 +220,8 @@ public class ApiClient
 
     private static void UpdateCachedChildSleep(int childId, string? start, string? end, bool active)
     {
-        // Both values are normalized first, so null or blank input arrives as "00:00" and the
-        // fallback checks below do not fire for it.
+        // Both values are normalized first; null or blank input stays blank and takes the
+        // fallbacks below.
         start = NormalizeTimeLabel(start);
         end = NormalizeTimeLabel(end);
         if (string.IsNullOrWhiteSpace(start)) start = "22:00";
@@ -531,6 +532,15 @@ public class ApiClient
                 if (GetBoolFlexible(root, "penalty_active", false) || GetString(root, "code", "").Equals("child_penalty_active", StringComparison.OrdinalIgnoreCase))
                 {
                     local.Message = GetString(root, "message", "Ceza modu aktif. Veli kaldırmadan soru çözülemez.");
+                    local.DailyLocked = true;
+                    return local;
+                }
+                // Any other error status is the server refusing the finish, not a lost connection.
+                if (status.Equals("error", StringComparison.OrdinalIgnoreCase))
+                {
+                    local.Message = GetString(root, "message", "Sonuç sunucuda işlenemedi.");
+                    local.EarnedMinutes = local.EarnedSeconds = 0;
+                    local.BalanceSeconds = LocalStateService.GetBalance(childId);
                     local.DailyLocked = true;
                     return local;
                 }
@@ -887,9 +897,7 @@ public class ApiClient
                 result.SleepLock = GetBoolFlexible(timer, "sleep_lock", false);
                 result.PenaltyActive = GetBoolFlexible(timer, "penalty_active", false);
                 result.StateMessage = GetString(timer, "message", "");
-                // Timer values fill only the fields the root left empty. NormalizeTimeLabel turns
-                // a missing root value into "00:00", so once it has run these empty checks rarely
-                // succeed.
+                // Timer values fill only the fields the root left empty.
                 if (string.IsNullOrWhiteSpace(result.SleepModeStart)) result.SleepModeStart = NormalizeTimeLabel(GetString(timer, "sleep_mode_start", ""));
                 if (string.IsNullOrWhiteSpace(result.SleepModeEnd)) result.SleepModeEnd = NormalizeTimeLabel(GetString(timer, "sleep_mode_end", ""));
                 result.IsSleepModeActive = GetBoolFlexible(timer, "is_sleep_mode_active", result.IsSleepModeActive);
@@ -1208,7 +1216,7 @@ public class ApiClient
             var root = doc.RootElement;
             return new UpdateInfo
             {
-                Success = GetString(root, "status", "").Equals("success", StringComparison.OrdinalIgnoreCase) || GetBoolFlexible(root, "success", true),
+                Success = GetString(root, "status", "").Equals("success", StringComparison.OrdinalIgnoreCase) || GetBoolFlexible(root, "success", false),
                 UpdateAvailable = GetBoolFlexible(root, "update_available", false),
                 ForceUpdate = GetBoolFlexible(root, "force_update", false),
                 LatestVersion = GetString(root, "latest_version", GetString(root, "version", "")),
@@ -1418,9 +1426,9 @@ public class ApiClient
         var options = new List<string>();
         var optionImages = new List<string>();
         var hasExplicitOptions = false;
-        // "correct_answer" is read first, so in the flat layout the correct answer is always
-        // option 0 before the shuffle. Duplicate texts are kept once, which can leave fewer than
-        // four options.
+        // "correct_answer" is read first, so in the flat layout the correct answer is option 0
+        // before the shuffle. Duplicate texts are kept once, which can leave fewer than four
+        // options.
         foreach (var key in new[] { "correct_answer", "wrong_1", "wrong_2", "wrong_3", "option_a", "option_b", "option_c", "option_d" })
         {
             var value = Clean(GetString(item, key, ""));
@@ -1449,14 +1457,15 @@ public class ApiClient
 
         // Images from "option_images" and from the per-key fields are appended after any images
         // taken from the option objects. If a response uses more than one of these sources, the
-        // images shift out of position relative to the options.
+        // images shift out of position relative to the options. The per-key fields are read in
+        // the same order as the flat option texts above.
         if (item.TryGetProperty("option_images", out var optionImagesEl) && optionImagesEl.ValueKind == JsonValueKind.Array)
         {
             foreach (var img in optionImagesEl.EnumerateArray())
                 optionImages.Add(Clean(img.ValueKind == JsonValueKind.String ? img.GetString() ?? string.Empty : img.GetRawText()));
         }
 
-        foreach (var key in new[] { "option_a_image", "option_b_image", "option_c_image", "option_d_image", "wrong_1_image", "wrong_2_image", "wrong_3_image", "correct_image" })
+        foreach (var key in new[] { "correct_image", "wrong_1_image", "wrong_2_image", "wrong_3_image", "option_a_image", "option_b_image", "option_c_image", "option_d_image" })
         {
             var img = Clean(GetString(item, key, ""));
             if (!string.IsNullOrWhiteSpace(img)) optionImages.Add(img);
@@ -1466,13 +1475,16 @@ public class ApiClient
         // same tick do not get the same order.
         var rng = new Random(Guid.NewGuid().GetHashCode());
         // Görsel T/Y soruları ve resimli ingilizce/çocuk sorularında metin/görsel indeksi asla ayrı karıştırılmaz.
-        var shuffled = hasExplicitOptions || optionImages.Count > 0 ? options.ToList() : options.OrderBy(_ => rng.Next()).ToList();
+        // One permutation reorders both, as the question pools do; explicit options keep their order.
+        var order = Enumerable.Range(0, options.Count).ToList();
+        if (!hasExplicitOptions) order = order.OrderBy(_ => rng.Next()).ToList();
+        var shuffled = order.Select(i => options[i]).ToList();
         // OptionImages always has exactly as many entries as Options. Missing images become empty
         // strings, and extra images beyond the option count are dropped. For example, 4 options
-        // and 2 images give two URLs followed by two empty strings.
+        // and 2 images give two URLs and two empty strings, each beside its option.
         var aligned = new List<string>();
         for (var i = 0; i < shuffled.Count; i++)
-            aligned.Add(i < optionImages.Count ? NormalizeImageUrl(optionImages[i]) : string.Empty);
+            aligned.Add(order[i] < optionImages.Count ? NormalizeImageUrl(optionImages[order[i]]) : string.Empty);
 
         return new QuestionItem
         {
@@ -1594,13 +1606,12 @@ public class ApiClient
     private static string NormalizeTimeLabel(string? value)
     {
         value = (value ?? string.Empty).Trim();
-        // Only the first five characters are kept, so "22:00:00" becomes "22:00". Shorter
-        // non-empty text is returned unchanged, and empty input becomes "00:00". Because of that
-        // last rule, the "22:00" and "08:00" defaults in UpdateCachedChildSleep never apply to
-        // values that passed through here.
+        // Only the first five characters are kept, so "22:00:00" becomes "22:00". Shorter text is
+        // returned unchanged, and empty input stays empty, so a missing field still reads as
+        // missing to the callers' checks and the "22:00" and "08:00" defaults in
+        // UpdateCachedChildSleep.
         if (value.Length >= 5) return value[..5];
-        if (!string.IsNullOrWhiteSpace(value)) return value;
-        return "00:00";
+        return value;
     }
 
     private static string GetPayloadJson(JsonElement item)

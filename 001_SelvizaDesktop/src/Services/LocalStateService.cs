@@ -470,7 +470,7 @@ public static partial class LocalStateService
         if (childId <= 0 || grantedSeconds <= 0) return;
         lock (Gate)
         {
-            var now = DateTime.UtcNow.AddHours(3);
+            var now = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(3));
             var list = LoadList(PendingTimePath());
             list.Add(new()
             {

@@ -26,6 +26,10 @@ public partial class ParentPinWindow : Window
     /// meanwhile.
     /// </summary>
     private bool _busy;
+    /// <summary>
+    /// Set when the service rejects the PIN, so the next digit replaces it; any change clears it.
+    /// </summary>
+    private bool _replacePin;
 
     /// <summary>
     /// Read by the opener after ShowDialog returns; Cancel_Click sets it to None.
@@ -51,6 +55,7 @@ public partial class ParentPinWindow : Window
     private void AddDigit(string? digit)
     {
         if (string.IsNullOrWhiteSpace(digit)) return;
+        if (_replacePin) PinBox.Password = string.Empty;
         // With "123456" already entered (MaxLength 6), a seventh digit is dropped.
         if (PinBox.Password.Length >= PinBox.MaxLength) return;
 
@@ -98,6 +103,7 @@ public partial class ParentPinWindow : Window
     {
         // Keeps the preview in sync whatever route changed the box, including typing into it
         // directly.
+        _replacePin = false;
         ClearStatus();
         UpdatePinUi();
     }
@@ -204,6 +210,8 @@ public partial class ParentPinWindow : Window
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
+        // Refused during verification, whose action closes the window itself on success.
+        if (_busy) return;
         SelectedAction = ParentPinAction.None;
         DialogResult = false;
         Close();
@@ -265,6 +273,7 @@ public partial class ParentPinWindow : Window
                 ? "PIN doğrulanamadı."
                 : result.Message;
             PinBox.SelectAll();
+            _replacePin = true;
             UpdatePinUi();
             PinBox.Focus();
             return false;

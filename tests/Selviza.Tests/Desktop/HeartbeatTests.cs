@@ -34,6 +34,19 @@ public class HeartbeatTests : PanelStubTest
     }
 
     [Fact]
+    public async Task SleepWindow_StaysWhenTheRepliesCarryNone()
+    {
+        // Ada's window is not set on the panel, so she keeps the device's 22:00-08:00.
+        await PairAsync();
+        var ada = SessionState.Instance.LoadedChildren[0];
+
+        await Api.DeviceHeartbeatAsync(Config, Ada, "child_mode");
+        Assert.Equal(("22:00", "08:00"), (ada.SleepModeStart, ada.SleepModeEnd));
+        var state = await Api.GetChildDailyStateAsync(Ada);
+        Assert.Equal(("22:00", "08:00", "22:00"), (state.SleepModeStart, state.SleepModeEnd, ada.SleepModeStart));
+    }
+
+    [Fact]
     public async Task ApplyOnce_RunsAnIdOnce_AndAFailureStaysUnhandled()
     {
         var runs = 0;

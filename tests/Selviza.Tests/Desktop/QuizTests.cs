@@ -17,6 +17,16 @@ public class QuizTests : PanelStubTest
         Assert.Equal($"http://127.0.0.1:{Stub.Port}/media/star.png", questions[2].ImageUrl);
         var rules = LocalStateService.GetRules(Ada, "Matematik");
         Assert.Equal((3, 20, 60, 5), (rules.RequiredCount, rules.RewardMinutes, rules.PassPercent, rules.PerfectBonusMinutes));
+
+        // Each option keeps its own picture, and the correct one is not always first.
+        var orders = new HashSet<string>();
+        for (var i = 0; i < 20; i++)
+        {
+            var cat = (await Api.GetQuestionsOnlineAsync(Ada, "İngilizce", 3)).Single(q => q.Id == 303);
+            Assert.Equal(cat.Options.Select(o => $"http://127.0.0.1:{Stub.Port}/media/star.png?{o}"), cat.OptionImages);
+            orders.Add(cat.Options[0]);
+        }
+        Assert.True(orders.Count > 1);
     }
 
     [Fact]
@@ -66,6 +76,11 @@ public class QuizTests : PanelStubTest
         Assert.Contains("turkce", LocalStateService.LockedSubjects(Ada));
         Assert.True((await Api.FinishQuizAsync(Ada, "Türkçe", 3, 3)).DailyLocked);
         Assert.Equal(1500, Stub.Balance(Ada));
+
+        // A finish the panel refuses is final: nothing is earned on the device or queued.
+        var refused = await Api.FinishQuizAsync(99, "Matematik", 3, 3);
+        Assert.Equal(("Çocuk profili bulunamadı.", 0, false, 0), (refused.Message, refused.EarnedSeconds, refused.OfflineQueued, LocalStateService.GetBalance(99)));
+        Assert.Empty(LocalStateService.ReadPendingQuizBatch());
     }
 
     [Fact]

@@ -93,6 +93,8 @@ public class TimerTests : PanelStubTest
         Stub.Start();
         await Api.FlushPendingOfflineEventsAsync(0);
         Assert.Equal((300, 300), (LocalStateService.GetBalance(Ada), Stub.Balance(Ada)));
+        var grant = Stub.Requests.Single(r => r.Endpoint == "offline_time_sync.php").Args["events"]!.AsArray().Single(e => e!["event_type"]!.ToString() == "parent_grant")!;
+        Assert.InRange(DateTimeOffset.Parse(grant["event_time"]!.ToString()), DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow);
     }
 
     [Fact]
