@@ -264,7 +264,7 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
             day["bonus"] = N(p["bonus_credited_seconds"]);
             day["earned"] = N(p["earned_seconds"]);
             day["completed"] = p["completed_subjects"]?.DeepClone() ?? new JsonArray();
-            day["failed"] = p["failed_attempts"] is JsonObject y ? p["failed_attempts"]!.DeepClone() : new JsonObject(); day["opted_out"] = false;
+            day["failed"] = p["failed_attempts"] is JsonObject ? p["failed_attempts"]!.DeepClone() : new JsonObject(); day["opted_out"] = false;
             return true;
         });
     }
@@ -460,7 +460,7 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
     /// </summary>
     public void PrepareQuiz(int child, JsonObject payload) => Change(child, r =>
     {
-        var p = (Permit(r) ?? throw new InvalidOperationException("Günlük cihaz izni gerekli."));
+        var p = Permit(r) ?? throw new InvalidOperationException("Günlük cihaz izni gerekli.");
         if (N(p["budget_id"]) != N(payload["budget_id"])) throw new InvalidOperationException("Süre izni değişti.");
         var q = payload.DeepClone().AsObject(); q["event_type"] = "quiz"; q["event_uuid"] = S(payload["client_quiz_id"]);
         Arr(Today(r), "receipts").Add(q);
@@ -475,13 +475,13 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
     {
         return Change(child, r =>
         {
-            string day = S(payload["client_quiz_date"]); var root = Obj(Obj(r, "days"), day);
-            if (root["permit"] is not JsonObject p) throw new InvalidOperationException("Günlük cihaz izni yok.");
+            string day = S(payload["client_quiz_date"]); var bucket = Obj(Obj(r, "days"), day);
+            if (bucket["permit"] is not JsonObject p) throw new InvalidOperationException("Günlük cihaz izni yok.");
             // Only local scoring needs a permit valid right now. A late server reply may still
             // settle an earlier day's bucket.
             if (server == null && Permit(r) == null) throw new InvalidOperationException("Günlük cihaz izninin süresi doldu.");
             string id = S(payload["client_quiz_id"]);
-            var results = Obj(root, "results");
+            var results = Obj(bucket, "results");
             if (results[id] is JsonObject existing) return existing.DeepClone().AsObject();
             var rules = p["reward_rules"]!.AsObject();
             string subject = LocalStateService.SubjectKey(S(payload["subject"]));
@@ -489,10 +489,9 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
             int total = (int)N(payload["total_count"]), correct = (int)Math.Clamp(N(payload["correct_count"]), 0, total);
             // requiredCorrect rounds the pass percentage up. For example, 10 questions at 70
             // percent need 7 correct.
-            int per = (int)N(policy["question_count"]), requiredCorrect = (int)Math.Ceiling(total * N(rules["pass_percent"]) / 100.0), failCap = (int)N(rules["max_failed_attempts"]);
-            // perfect is true when the subject is already in the day's completed list.
-            var completed = Arr(root, "completed"); var failuresByType = Obj(root, "failed"); bool perfect = completed.Any(x => S(x) == subject);
-            int failed = (int)N(failuresByType[subject]);
+            int questionCount = (int)N(policy["question_count"]), requiredCorrect = (int)Math.Ceiling(total * N(rules["pass_percent"]) / 100.0), failCap = (int)N(rules["max_failed_attempts"]);
+            var completed = Arr(bucket, "completed"); var failuresBySubject = Obj(bucket, "failed"); bool alreadyCompleted = completed.Any(x => S(x) == subject);
+            int failed = (int)N(failuresBySubject[subject]);
             int earned = 0;
             if (server != null)
             {
@@ -501,28 +500,28 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
                 earned = (int)Math.Max(0, N(server["quiz_credited_seconds"] ?? server["earned_seconds"]));
                 failed = Math.Max(failed, (int)N(server["failed_attempts"]));
             }
-            else if (!perfect && failed < failCap)
+            else if (!alreadyCompleted && failed < failCap)
             {
                 // A pass earns minutes in proportion to the correct answers, or the full minutes
                 // plus perfect_bonus_minutes for a full score. This is clamped between 1 and
                 // max_single_reward_minutes and then capped by the daily allowance left. For
                 // example, 8/10 on 20 minutes gives 16 min, 960 s, which becomes 600 s if only 600
                 // s of the daily cap remain.
-                if (total >= per && total > 0 && correct >= requiredCorrect && N(policy["minutes"]) > 0)
+                if (total >= questionCount && total > 0 && correct >= requiredCorrect && N(policy["minutes"]) > 0)
                     earned = (int)Math.Min(Math.Clamp(correct == total ? N(policy["minutes"]) + N(rules["perfect_bonus_minutes"]) : N(policy["minutes"]) * correct / total, 1, N(rules["max_single_reward_minutes"])) * 60,
-                        Math.Max(0, N(rules["max_daily_reward_minutes"]) * 60 - N(root["earned"])));
+                        Math.Max(0, N(rules["max_daily_reward_minutes"]) * 60 - N(bucket["earned"])));
                 // An attempt that earns nothing, including one blocked by the daily cap, counts as
                 // a failure for this subject.
                 if (earned <= 0) failed++;
             }
             // A subject already completed today never earns again, whatever the server says.
-            if (perfect) earned = 0;
-            if (earned > 0 || (B(server?["daily_completed"]) || B(server?["already_earned_today"]))) { if (!perfect) completed.Add(subject); }
+            if (alreadyCompleted) earned = 0;
+            if (earned > 0 || (B(server?["daily_completed"]) || B(server?["already_earned_today"]))) { if (!alreadyCompleted) completed.Add(subject); }
             // The earned counter never falls below the server's daily_reward_seconds, so later
             // local caps use the larger figure.
-            root["balance"] = N(root["balance"]) + earned; root["earned"] = Math.Max(N(root["earned"]) + earned, N(server?["daily_reward_seconds"]));
-            failuresByType[subject] = failed;
-            JsonObject result = new() { ["status"] = server == null ? "queued" : "success", ["earned_seconds"] = earned, ["balance_seconds"] = N(root["balance"]), ["daily_completed"] = completed.Any(x => S(x) == subject), ["daily_locked"] = failed >= failCap, ["attempts_left"] = Math.Max(0, failCap - failed), ["min_correct"] = requiredCorrect, ["already_earned_today"] = perfect, ["message"] = server?["message"]?.DeepClone() ?? (earned > 0 ? "Kazandığın süre cihazda kaydedildi." : "Bu turda süre kazanılamadı.") };
+            bucket["balance"] = N(bucket["balance"]) + earned; bucket["earned"] = Math.Max(N(bucket["earned"]) + earned, N(server?["daily_reward_seconds"]));
+            failuresBySubject[subject] = failed;
+            JsonObject result = new() { ["status"] = server == null ? "queued" : "success", ["earned_seconds"] = earned, ["balance_seconds"] = N(bucket["balance"]), ["daily_completed"] = completed.Any(x => S(x) == subject), ["daily_locked"] = failed >= failCap, ["attempts_left"] = Math.Max(0, failCap - failed), ["min_correct"] = requiredCorrect, ["already_earned_today"] = alreadyCompleted, ["message"] = server?["message"]?.DeepClone() ?? (earned > 0 ? "Kazandığın süre cihazda kaydedildi." : "Bu turda süre kazanılamadı.") };
             results[id] = result; return result.DeepClone().AsObject();
         });
     }
@@ -558,10 +557,10 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
         if (S(response["end_time"]) != S(s["end_time"]) && response["end_time"] != null)
         {
             // End-time changes are mutable server facts; adopt them.
-            var consumed = Math.Max(0, remote - N(s["deadline_ms"]));
+            var extension = Math.Max(0, remote - N(s["deadline_ms"]));
             // For example, a deadline 300 s away and a server remaining of 900 s raise
             // initial_seconds by 600.
-            s["initial_seconds"] = N(s["initial_seconds"]) + consumed / 1000;
+            s["initial_seconds"] = N(s["initial_seconds"]) + extension / 1000;
             s["deadline_ms"] = remote; s["end_time"] = S(response["end_time"]);
         }
         else s["deadline_ms"] = Math.Min(N(s["deadline_ms"]), remote);
@@ -747,8 +746,8 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
             try { weeks = ReviewWeeks(calendar); } catch (FormatException) { return new(); }
         }
         else if (S(pool["date"]) != Day(Now)) return new();
-        var sourceNode = pool?["questions"];
-        var source = sourceNode == null ? null : JsonSerializer.Deserialize<List<Models.QuestionItem>>(sourceNode) ?? null;
+        var sourceNode = pool["questions"];
+        var source = sourceNode == null ? null : JsonSerializer.Deserialize<List<Models.QuestionItem>>(sourceNode);
         source ??= new List<Models.QuestionItem>();
         // Questions with the same Id are reduced to their first occurrence.
         var eligible = source.Where(q => (weeks == null || weeks.Contains(q.WeekNumber)) && Usable(q)).GroupBy(q => q.Id).Select(g => g.First()).ToList();
