@@ -823,16 +823,16 @@ public class ApiClient
             {
                 foreach (var item in arr.EnumerateArray())
                 {
-                    var package = GetString(item, "app_name", GetString(item, "name", ""));
-                    var process = GetString(item, "package_name", GetString(item, "process_name", package));
+                    var appName = GetString(item, "app_name", GetString(item, "name", ""));
+                    var processName = GetString(item, "package_name", GetString(item, "process_name", appName));
                     // A rule is kept when it has either a process or an app name. The process name
                     // falls back to the app name.
-                    if (!string.IsNullOrWhiteSpace(process) || !string.IsNullOrWhiteSpace(package))
+                    if (!string.IsNullOrWhiteSpace(processName) || !string.IsNullOrWhiteSpace(appName))
                     {
                         result.Add(new AppRule
                         {
-                            ProcessName = process,
-                            AppName = package,
+                            ProcessName = processName,
+                            AppName = appName,
                             RuleType = GetString(item, "rule_type", GetBoolFlexible(item, "is_blocked", false) ? "blocked" : "controlled"),
                             IsBlocked = GetBoolFlexible(item, "is_blocked", false) || string.Equals(GetString(item, "rule_type", ""), "blocked", StringComparison.OrdinalIgnoreCase),
                             IsAlwaysAllowed = GetBoolFlexible(item, "is_always_allowed", false)
