@@ -37,7 +37,7 @@ public static class LockdownService
                 CaptureOriginalValues();
                 SetDword(SystemPoliciesPath, "DisableTaskMgr", 1);
                 SetDword(ExplorerPoliciesPath, "NoWinKeys", 1);
-                // v66: Windows 11'de Görev Görünümü (Task View) butonunu çocuk gözünden kaldırır.
+                // Windows 11'de Görev Görünümü (Task View) butonunu çocuk gözünden kaldırır.
                 SetDword(ExplorerAdvancedPath, "ShowTaskViewButton", 0);
                 BroadcastPolicyChange();
             }
