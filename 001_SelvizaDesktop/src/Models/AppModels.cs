@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Serialization;
 
 namespace Selviza.Desktop.Models;
 
@@ -11,15 +10,6 @@ namespace Selviza.Desktop.Models;
 public class AppConfig
 {
     public string BaseApiUrl { get; set; } = "https://service.example/panel/api/desktop/v1/";
-
-    // Eski alan adı. Bazı ekran/uygulama kodları hala BaseUrl kullanıyordu.
-    // Compile hatası olmaması için uyumluluk alanı olarak BaseApiUrl'e bağlandı.
-    [JsonIgnore]
-    public string BaseUrl
-    {
-        get => BaseApiUrl;
-        set => BaseApiUrl = value;
-    }
     public string AuthToken { get; set; } = string.Empty;
     public int ParentUserId { get; set; }
     public string ParentDisplayName { get; set; } = string.Empty;
