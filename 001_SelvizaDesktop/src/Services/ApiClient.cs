@@ -622,12 +622,9 @@ public class ApiClient
             return new TimerStatus { SleepLock = true, Message = LocalSleepMessageForChild(childId) };
 
         var balance = LocalStateService.GetBalance(childId);
-        var requestedSeconds = durationMinutes > 0 ? durationMinutes * 60 : balance;
-        // For a duration request the result is always durationMinutes × 60, because the larger of
-        // the balance and that value is then capped at that value. Such a request is recorded as a
-        // pending parent grant and does not draw on the balance. A request with no duration uses
-        // the whole local balance.
-        var seconds = durationMinutes > 0 ? Math.Min(durationMinutes * 60, Math.Max(balance, durationMinutes * 60)) : requestedSeconds;
+        // A duration request is recorded as a pending parent grant and does not draw on the
+        // balance. A request with no duration uses the whole local balance.
+        var seconds = durationMinutes > 0 ? durationMinutes * 60 : balance;
         if (seconds <= 0)
             return new TimerStatus { Success = false, Message = "İnternet yok ve cihazda kullanılabilir süre bulunamadı." };
         var source = durationMinutes > 0 ? "parent_bonus_or_command" : "offline_earned_time";
@@ -1328,12 +1325,12 @@ public class ApiClient
         // Each rule reads its primary key, then an alternative key, then a built-in default. For
         // example, a reply with no count, reward or pass fields saves 10 questions, 30 minutes and
         // 70 percent.
-        var requested = GetInt(root, "required_count", GetInt(root, "question_count", 10));
+        var requiredCount = GetInt(root, "required_count", GetInt(root, "question_count", 10));
         var reward = GetInt(root, "reward_minutes", GetInt(root, "earned_minutes", 30));
         var passPercent = GetInt(root, "pass_percent", GetInt(root, "success_percent", 70));
         var perfectBonus = GetInt(root, "perfect_bonus_minutes", 0);
         var maxAttempts = GetInt(root, "max_failed_attempts", 3);
-        LocalStateService.SaveRules(childId, subject, requested, reward, passPercent, perfectBonus, maxAttempts);
+        LocalStateService.SaveRules(childId, subject, requiredCount, reward, passPercent, perfectBonus, maxAttempts);
     }
 
     private static TimerStatus ParseTimerStatus(JsonElement root)
