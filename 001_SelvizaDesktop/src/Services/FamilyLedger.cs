@@ -65,7 +65,7 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
     /// zone. So 21:30 UTC already falls on the next day's key.
     /// </summary>
     public static string Day(long now) => DateTimeOffset.FromUnixTimeMilliseconds(now).ToOffset(TimeSpan.FromHours(3)).ToString("yyyy-MM-dd");
-    public static string Iso(long now) => DateTimeOffset.FromUnixTimeMilliseconds(now).ToString("O");
+    public static string Iso(long ms) => DateTimeOffset.FromUnixTimeMilliseconds(ms).ToString("O");
     /// <summary>
     /// A key holding a value of the wrong type is replaced by an empty object, discarding that
     /// value. Arr below does the same for arrays.
@@ -543,7 +543,7 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
         Arr(day, "receipts").Add(receipt);
     }
     /// <summary>
-    /// Updates the running online session from a server status reply. It returns false when no
+    /// Updates the running online session from a server status reply. It changes nothing when no
     /// online session with that timer_id is running.
     /// </summary>
     public void ReconcileOnline(int child, JsonObject response) => Change(child, r =>
@@ -668,9 +668,9 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
     string PoolPath(int child, string subject) => Path.Combine(directory, $"pool-{child}-{LocalStateService.SubjectKey(subject)}.json");
     public bool HasAnyPool(int child)
     {
-        // Only these three subject names are checked. Each is mapped to its file name through
-        // SubjectKey.
-        lock (gate) return new[] { "Türkçe", "Matematik", "İngilizce" }.Any(subject =>
+        // Only the subjects in ApiClient.Subjects are checked. Each is mapped to its file name
+        // through SubjectKey.
+        lock (gate) return ApiClient.Subjects.Any(subject =>
             File.Exists(PoolPath(child, subject)));
     }
     public void SavePool(int child, string subject, List<Models.QuestionItem> questions, string? day = null, JsonObject? calendar = null)
@@ -712,14 +712,14 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
             return teachingDays >= 3;
         }
         DateOnly currentDate = DateOnly.Parse(Day(Now));
-        var currentSettled = currentDate < start ? start : currentDate > end ? end : currentDate;
-        int lastCompleted = 0;
-        for (var week = Monday(start); week <= Monday(currentSettled); week = week.AddDays(7))
-            if (Teaching(week)) lastCompleted++;
-        bool currentCounted = currentDate >= start && currentDate <= end && Teaching(Monday(currentSettled));
+        var clampedDate = currentDate < start ? start : currentDate > end ? end : currentDate;
+        int teachingWeeks = 0;
+        for (var week = Monday(start); week <= Monday(clampedDate); week = week.AddDays(7))
+            if (Teaching(week)) teachingWeeks++;
+        bool currentCounted = currentDate >= start && currentDate <= end && Teaching(Monday(clampedDate));
         // A teaching week still in progress is not counted as completed, and the result is at
         // least week 1.
-        int latest = Math.Max(1, Math.Max(1, lastCompleted) - (currentCounted ? 1 : 0));
+        int latest = Math.Max(1, Math.Max(1, teachingWeeks) - (currentCounted ? 1 : 0));
         // For example, latest 9 gives {7, 8, 9}, and latest 2 gives {1, 2}.
         return Enumerable.Range(Math.Max(1, latest - 2), latest - Math.Max(1, latest - 2) + 1).ToHashSet();
     }
@@ -773,9 +773,9 @@ public sealed class FamilyLedger(string directory, Func<long>? clock = null)
                 var copy = JsonSerializer.Deserialize<Models.QuestionItem>(JsonSerializer.Serialize(q))!;
                 // One permutation reorders both options and option images, keeping each image with
                 // its option. A missing image becomes an empty string.
-                var options = Enumerable.Range(0, q.Options.Count).OrderBy(_ => Guid.NewGuid()).ToArray();
-                copy.Options = options.Select(i => q.Options[i]).ToList();
-                copy.OptionImages = options.Select(i => i < q.OptionImages.Count ? q.OptionImages[i] : "").ToList();
+                var order = Enumerable.Range(0, q.Options.Count).OrderBy(_ => Guid.NewGuid()).ToArray();
+                copy.Options = order.Select(i => q.Options[i]).ToList();
+                copy.OptionImages = order.Select(i => i < q.OptionImages.Count ? q.OptionImages[i] : "").ToList();
                 selected.Add(copy); seen[q.Id.ToString()] = N(seen[q.Id.ToString()]) + 1;
             }
         return selected;
