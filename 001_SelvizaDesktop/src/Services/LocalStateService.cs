@@ -621,9 +621,7 @@ public static partial class LocalStateService
     /// </summary>
     public static bool ShouldReturnRemainingToBalance(string source)
     {
-        var s=(source??"").Trim().ToLowerInvariant();
-        if(s.Contains("emergency"))return false;
-        return true;
+        return !(source??"").Trim().ToLowerInvariant().Contains("emergency");
     }
 
     /// <summary>
@@ -674,7 +672,7 @@ public static partial class LocalStateService
             if (File.Exists(file))
             {
                 var state = JsonSerializer.Deserialize<Dictionary<string, object?>>(File.ReadAllText(file)) ?? NewDaily();
-                var fileDate=(GetString(state,"date")??string.Empty).Trim();
+                var fileDate=GetString(state,"date").Trim();
                 if(!string.Equals(fileDate,TodayKey(),StringComparison.OrdinalIgnoreCase))return NewDaily();
                 return state;
             }
