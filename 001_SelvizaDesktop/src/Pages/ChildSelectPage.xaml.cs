@@ -421,19 +421,19 @@ public partial class ChildSelectPage : Page
             // chosen action runs, and also when the dialog is cancelled.
             using (host.EnterParentDialogMode())
             {
-                var pin = new ParentPinWindow
+                var pinWindow = new ParentPinWindow
                 {
                     Owner = Window.GetWindow(this),
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
                     Topmost = true
                 };
 
-                if (pin.ShowDialog() != true)
+                if (pinWindow.ShowDialog() != true)
                 {
                     return;
                 }
 
-                selectedAction = pin.SelectedAction;
+                selectedAction = pinWindow.SelectedAction;
             }
 
             if (selectedAction == ParentPinAction.ExitToDesktop)

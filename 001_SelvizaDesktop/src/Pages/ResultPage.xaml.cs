@@ -112,7 +112,7 @@ namespace Selviza.Desktop.Pages
             // When Retry is hidden, Back to Lesson spans the full action width.
             Grid.SetColumn(BackToSubjectsButton, canRetry ? 2 : 0);
             Grid.SetColumnSpan(BackToSubjectsButton, canRetry ? 1 : 3);
-            (_result.CanOpenPc ? (UIElement)OpenPcButton : canRetry ? RetryButton : BackToSubjectsButton).Focus();
+            (_result.CanOpenPc ? OpenPcButton : canRetry ? RetryButton : BackToSubjectsButton).Focus();
         }
 
 

@@ -85,7 +85,7 @@ public partial class ConsentWindow : Window
             // When the constructor received no valid children, the session's loaded children are
             // used instead.
             var children = _children.Count > 0 ? _children : SessionState.Instance.LoadedChildren;
-            var done = await main.Questions.PrefetchAllChildrenAsync(children, (message, completed, total) =>
+            var saved = await main.Questions.PrefetchAllChildrenAsync(children, (message, completed, total) =>
             {
                 // Dispatcher.Invoke marshals each progress report onto the UI thread. Because it
                 // is synchronous, the prefetch waits until each update has been applied.
@@ -99,8 +99,8 @@ public partial class ConsentWindow : Window
             });
 
             SyncProgress.Value = 100;
-            SyncText.Text = done > 0
-                ? $"Hazır. Bu bilgisayara {done} soru ve varsa görselleri kaydedildi."
+            SyncText.Text = saved > 0
+                ? $"Hazır. Bu bilgisayara {saved} soru ve varsa görselleri kaydedildi."
                 : "Kurulum onayı alındı. Soru paketi ders ekranında tekrar hazırlanacak.";
             // A short pause keeps the final message visible before the window closes.
             await Task.Delay(450);

@@ -310,8 +310,8 @@ public partial class MainWindow : Window
     {
         // The panel never saw time that the device started, so its "not unlocked" leaves that running.
         var child = SessionState.Instance.CurrentChild;
-        var deviceTime = child != null && LocalStateService.GetActiveTimeSession(child.Id) != null;
-        if (result.SleepLock || result.PenaltyActive || (result.TimerStatePresent && !result.TimerUnlocked && !deviceTime))
+        var deviceTimeRunning = child != null && LocalStateService.GetActiveTimeSession(child.Id) != null;
+        if (result.SleepLock || result.PenaltyActive || (result.TimerStatePresent && !result.TimerUnlocked && !deviceTimeRunning))
         {
             await LockAsync();
             return;
