@@ -21,7 +21,7 @@ internal static class Program
         // The first argument ending in .exe is taken as the real uninstaller, which matches the
         // path that the UninstallString below passes; without one, unins000.exe beside this
         // program is used.
-        string inner = args.FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        string uninstallerPath = args.FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             ?? Path.Combine(AppContext.BaseDirectory, "unins000.exe");
 
         void StopSelvizaProcesses()
@@ -39,8 +39,8 @@ internal static class Program
             }
         }
 
-        using var pin = new PinForm();
-        if (pin.ShowDialog() != DialogResult.OK)
+        using var pinForm = new PinForm();
+        if (pinForm.ShowDialog() != DialogResult.OK)
         {
             // Exit code 2 tells a caller that the PIN was cancelled or never accepted.
             Environment.ExitCode = 2;
@@ -59,9 +59,9 @@ internal static class Program
         // so the uninstaller does not meet running product processes.
         StopSelvizaProcesses();
 
-        if (!File.Exists(inner))
+        if (!File.Exists(uninstallerPath))
         {
-            MessageBox.Show("Kaldırıcı bulunamadı: " + inner, "Selviza", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("Kaldırıcı bulunamadı: " + uninstallerPath, "Selviza", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
 
@@ -69,7 +69,7 @@ internal static class Program
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = inner,
+                FileName = uninstallerPath,
                 Arguments = "/SILENT",
                 UseShellExecute = true,
                 Verb = "runas"
