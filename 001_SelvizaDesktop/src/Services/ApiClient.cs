@@ -1479,9 +1479,7 @@ public class ApiClient
         // OptionImages always has exactly as many entries as Options. Missing images become empty
         // strings, and extra images beyond the option count are dropped. For example, 4 options
         // and 2 images give two URLs and two empty strings, each beside its option.
-        var aligned = new List<string>();
-        for (var i = 0; i < shuffled.Count; i++)
-            aligned.Add(order[i] < optionImages.Count ? NormalizeImageUrl(optionImages[order[i]]) : string.Empty);
+        var aligned = order.Select(i => i < optionImages.Count ? NormalizeImageUrl(optionImages[i]) : string.Empty).ToList();
 
         return new QuestionItem
         {
